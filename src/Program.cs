@@ -156,7 +156,7 @@ namespace RgnCreator
                     }
                     else
                     {
-                        output = outfile.Insert(0, Path.GetDirectoryName(file) + @"\");
+                        output = Path.Combine(Path.GetDirectoryName(file), outfile);
                     }
 
                     // The first call passes a zero count and a null buffer to get the byte size
