@@ -29,14 +29,13 @@ uint32_t GetRegionData(void *hrgn, uint32_t nCount, uint8_t *lpRgnData)
     {
         uint32_t size = 32 + 16 * count;
         int32_t got = (int32_t)count;
-        GpRect *rects = malloc(sizeof(GpRect) * (count ? count : 1));
+        GpRect *rects = lpRgnData != NULL && nCount >= size ? malloc(sizeof(GpRect) * count + 1) : NULL;
 
         if (lpRgnData == NULL)
         {
             result = size;
         }
-        else if (nCount >= size && rects != NULL
-            && GdipGetRegionScansI(hrgn, rects, &got, matrix) == 0)
+        else if (rects != NULL && GdipGetRegionScansI(hrgn, rects, &got, matrix) == 0)
         {
             int32_t header[8] = { 32, 1, got, 16 * got, 0, 0, 0, 0 };
 
