@@ -57,9 +57,13 @@ namespace RgnCreator
                                 // the alpha byte is part of the comparison with pixels.
                                 bgcolor = Color.FromArgb(Int32.Parse(color));
                             }
-                            else
+                            else if (i + 1 < args.Length)
                             {
                                 bgcolor = Color.FromArgb(Int32.Parse(args[++i]));
+                            }
+                            else
+                            {
+                                throw new ArgumentException("-e needs a colour.");
                             }
                         }
                         else
@@ -130,7 +134,7 @@ namespace RgnCreator
                                 }
 
                                 // The region stays null until the first visible run, so an image
-                                // with no visible pixels has no region when it is saved.
+                                // with no visible pixels gets an empty one before it is saved.
                                 if (region == null)
                                 {
                                     region = new Region(new Rectangle(startX, y, x - startX, 1));
@@ -159,16 +163,27 @@ namespace RgnCreator
                         output = Path.Combine(Path.GetDirectoryName(file), outfile);
                     }
 
+                    if (region == null)
+                    {
+                        region = new Region(Rectangle.Empty);
+                    }
+
                     // The first call passes a zero count and a null buffer to get the byte size
                     // the region data needs; the second call fills a buffer of exactly that size,
                     // and those bytes are what gets written.
-                    uint bufceptionsize = GetRegionData(region.GetHrgn(Graphics.FromHwnd(IntPtr.Zero)), 0, null);
+                    Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
+                    IntPtr hrgn = region.GetHrgn(graphics);
+                    uint bufceptionsize = GetRegionData(hrgn, 0, null);
                     byte[] buf = new byte[(long)bufceptionsize];
-                    bufceptionsize = GetRegionData(region.GetHrgn(Graphics.FromHwnd(IntPtr.Zero)), bufceptionsize, buf);
+                    bufceptionsize = GetRegionData(hrgn, bufceptionsize, buf);
+                    region.ReleaseHrgn(hrgn);
+                    graphics.Dispose();
+                    region.Dispose();
 
                     FileStream fileStream = new FileStream(output, FileMode.Create);
                     fileStream.Write(buf, 0, buf.Length);
                     fileStream.Close();
+                    image.Dispose();
                 }
             }
             catch (Exception e)

@@ -91,6 +91,17 @@ namespace RgnCreator.Tests
             AssertCovers(Path.Combine(dir, "a.rgn"), "rh", rows);
         }
 
+        [Fact]
+        public void ImageWithNoVisiblePixelsGetsEmptyRegionAndNextImageStillItsOwn()
+        {
+            String dir = NewDir();
+            String empty = Make(dir, "a.png", PixelFormat.Format32bppArgb, ImageFormat.Png, "..");
+            String image = Make(dir, "b.png", PixelFormat.Format32bppArgb, ImageFormat.Png, "r.");
+            Assert.Equal(0, Run(dir, empty + " " + image, out _));
+            AssertCovers(Path.Combine(dir, "a.rgn"), "r", "..");
+            AssertCovers(Path.Combine(dir, "b.rgn"), "r", "r.");
+        }
+
         [Theory]
         [InlineData("-e {0}")]
         [InlineData("-e{0}")]
