@@ -173,9 +173,9 @@ namespace RgnCreator
                     // and those bytes are what gets written.
                     Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
                     IntPtr hrgn = region.GetHrgn(graphics);
-                    uint bufceptionsize = GetRegionData(hrgn, 0, null);
-                    byte[] buf = new byte[(long)bufceptionsize];
-                    bufceptionsize = GetRegionData(hrgn, bufceptionsize, buf);
+                    uint bufsize = GetRegionData(hrgn, 0, null);
+                    byte[] buf = new byte[(long)bufsize];
+                    bufsize = GetRegionData(hrgn, bufsize, buf);
                     region.ReleaseHrgn(hrgn);
                     graphics.Dispose();
                     region.Dispose();
