@@ -174,7 +174,7 @@ namespace RgnCreator
                     Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
                     IntPtr hrgn = region.GetHrgn(graphics);
                     uint bufsize = GetRegionData(hrgn, 0, null);
-                    byte[] buf = new byte[(long)bufsize];
+                    byte[] buf = new byte[bufsize];
                     bufsize = GetRegionData(hrgn, bufsize, buf);
                     region.ReleaseHrgn(hrgn);
                     graphics.Dispose();
